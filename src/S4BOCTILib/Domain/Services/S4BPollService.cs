@@ -188,6 +188,10 @@ namespace S4BOCTILib.Domain.Services
                 {
                     theAction = switchedCallIds.getActionForS4BCallId(s4bcall.CallId);
                 }
+                if (theAction == null)
+                {
+                    theAction = dalrivikSwitchedCallIdService.checkForCallIdSwitch(s4bcall, actions, switchedCallIds);
+                }
 
                 //not yet managed?
                 if (theAction == null)
@@ -429,7 +433,7 @@ namespace S4BOCTILib.Domain.Services
                             // keeps a call id from being added twice.
                             if (endedCalls != null)
                             {
-                                endedCalls.addIfNec(s4bcall.CallId);
+                                endedCalls.addIfNec(theAction.Call.CallId);
                             }
                             switch (theAction.Perform)
                             {
