@@ -102,3 +102,31 @@ namespace S4BOCTILib.Tests
         }
     }
 }
+
+namespace S4BOCTILib.Tests
+{
+    /// <summary>
+    /// Keeps what the code logs, for the tests that read it.
+    /// </summary>
+    public static class LogCapture
+    {
+        private static readonly log4net.Appender.MemoryAppender appender = Configure();
+
+        private static log4net.Appender.MemoryAppender Configure()
+        {
+            log4net.Appender.MemoryAppender memory = new log4net.Appender.MemoryAppender();
+            log4net.Config.BasicConfigurator.Configure(memory);
+            return memory;
+        }
+
+        public static void Clear()
+        {
+            appender.Clear();
+        }
+
+        public static List<string> Messages()
+        {
+            return new List<log4net.Core.LoggingEvent>(appender.GetEvents()).ConvertAll(e => e.RenderedMessage);
+        }
+    }
+}

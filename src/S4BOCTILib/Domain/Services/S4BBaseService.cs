@@ -1514,9 +1514,10 @@ namespace S4BOCTILib.Domain.Services
                 if (newkey != null)
                 {
                     // store the (old) value of the target key
-                    if (newkey.GetValue(regKeyName) != null)
+                    Microsoft.Win32.RegistryKey targetkey = inOCTIarea ? Microsoft.Win32.Registry.CurrentUser.OpenSubKey(basePath + @"\OCTI") ?? newkey : newkey;
+                    if (targetkey.GetValue(regKeyName) != null)
                     {
-                        oldvalue = (string)newkey.GetValue(regKeyName);
+                        oldvalue = (string)targetkey.GetValue(regKeyName);
                     }
                     else
                     {
