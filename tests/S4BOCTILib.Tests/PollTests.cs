@@ -86,8 +86,8 @@ namespace S4BOCTILib.Tests
         public void SwitchedOutgoingCallIsMatchedByNumberAndCommandsReachClientId()
         {
             Assert.True(service.processCommand(new OpenCTICommand { CommandId = "c1", Perform = (int)OpenCTIEnum.ActionType.ACTION_DIALCALL, Number = "+49 30 4455" }));
-            // the client has given the call another id
-            Poll("8|ctdOutgoing|ctsConnected|tel:+49304455|sip:me");
+            // the client has given the call another id; an ended call to the same number is no match
+            Poll("8|ctdOutgoing|ctsConnected|tel:+49304455|sip:me", "3|ctdOutgoing|ctsTerminated|tel:+49304455|sip:me");
             Assert.Single(S4BOCTI.OpenCTIObject.Actions);
             Assert.Equal("8", switchedCallIds.getS4BCallIdFor("1"));
             Assert.Equal((int)ActionType.ANSWER, Action("1").Perform);
@@ -100,7 +100,7 @@ namespace S4BOCTILib.Tests
         public void EndedCallsLeaveTheListAfterSixtySeconds()
         {
             service.processCommand(new OpenCTICommand { CommandId = "c1", Perform = (int)OpenCTIEnum.ActionType.ACTION_DIALCALL, Number = "0304455" });
-            Poll("8|ctdOutgoing|ctsTerminated|0304455|sip:me", "9|ctdIncoming|ctsOffering|+4930999|sip:me");
+            Poll("8|ctdOutgoing|ctsConnected|0304455|sip:me", "9|ctdIncoming|ctsOffering|+4930999|sip:me");
             Poll("8|ctdOutgoing|ctsTerminated|0304455|sip:me", "9|ctdIncoming|ctsTerminated|+4930999|sip:me");
             Assert.Equal(new[] { "1", "9" }, endedCalls.ConvertAll(e => e.callId));
 

@@ -188,7 +188,10 @@ namespace S4BOCTILib.Domain.Services
                 {
                     theAction = switchedCallIds.getActionForS4BCallId(s4bcall.CallId);
                 }
-                if (theAction == null)
+                // Only where a new action would be made: an ended call is not matched by number.
+                if (theAction == null &&
+                    s4bcall.CallState != (int)TH_CallState.ctsTerminating &&
+                    s4bcall.CallState != (int)TH_CallState.ctsTerminated)
                 {
                     theAction = dalrivikSwitchedCallIdService.checkForCallIdSwitch(s4bcall, actions, switchedCallIds);
                 }
