@@ -86,6 +86,16 @@ namespace S4BOCTILib.Tests
         }
 
         [Fact]
+        public void CommandsAreObsoleteByTheServersClock()
+        {
+            OpenCTICommand command = new OpenCTICommand { Created = DateTime.Now.AddSeconds(-40) };
+            Assert.True(command.isObsolete(TimeSpan.Zero, out string reason));
+            Assert.NotEqual("", reason);
+            // the server's clock is 20 s behind the local one: the command is 20 s old
+            Assert.False(command.isObsolete(TimeSpan.FromSeconds(20), out reason));
+        }
+
+        [Fact]
         public void HoldOfUnmanagedCallAndUnsupportedCommandsAnswerFalse()
         {
             Assert.False(Process(OpenCTIEnum.ActionType.ACTION_CALLHOLD, callId: "99"));

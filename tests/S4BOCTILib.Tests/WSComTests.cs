@@ -2,7 +2,6 @@ using System;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using System.Threading;
 using System.Threading.Tasks;
 using CDCOCTILib.Impl;
 using OpenCTILibrary.Domain.Aggregates;
@@ -87,7 +86,7 @@ namespace S4BOCTILib.Tests
         }
 
         [Fact]
-        public void RequestsGoThroughTheProxyWhenOneIsSet()
+        public async Task RequestsGoThroughTheProxyWhenOneIsSet()
         {
             TcpListener proxy = new TcpListener(IPAddress.Loopback, 0);
             proxy.Start();
@@ -108,7 +107,7 @@ namespace S4BOCTILib.Tests
             {
                 WSCom.setProxy("http://127.0.0.1:" + ((IPEndPoint)proxy.LocalEndpoint).Port + "/", "", "");
                 Assert.Equal("7.7", WSCom.version("http://octi.invalid/OCTI/", 5000, "1.0"));
-                Assert.StartsWith("GET http://octi.invalid/OCTI/Version?", requestLine.Result);
+                Assert.StartsWith("GET http://octi.invalid/OCTI/Version?", await requestLine);
             }
             finally
             {
