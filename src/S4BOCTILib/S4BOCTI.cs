@@ -221,128 +221,131 @@ namespace S4BOCTILib
 
         private void PollTimerCallback(object state)
         {
-            timerCount++;
-            // Settings are retried on every tick until the read succeeds. Server polling and
-            // status upload stay off while Settings is null.
-            if (Settings == null)
+            try
             {
-                doReadSettings();
-            }
-
-            bool refresh = false;
-            // While not connected, this tick only tries to connect; conversations and commands are
-            // handled from the next tick on.
-            if (!s4bBaseService.S4BConvManager.IsConnected)
-            {
-                if (s4bBaseService.S4BConvManager.ConnectToS4B())
+                timerCount++;
+                // Settings are retried on every tick until the read succeeds. Server polling and
+                // status upload stay off while Settings is null.
+                if (Settings == null)
                 {
-                    log.Debug("Successfully connected to S4B.");
+                    doReadSettings();
+                }
+
+                bool refresh = false;
+                // While not connected, this tick only tries to connect; conversations and commands are
+                // handled from the next tick on.
+                if (!s4bBaseService.S4BConvManager.IsConnected)
+                {
+                    if (s4bBaseService.S4BConvManager.ConnectToS4B())
+                    {
+                        log.Debug("Successfully connected to S4B.");
+                    }
+                    else
+                    {
+                        log.Warn("Can not connect to S4B.");
+                    }
                 }
                 else
                 {
-                    log.Warn("Can not connect to S4B.");
-                }
-            }
-            else
-            {
-                if (Settings != null)
-                {
-                    refresh = s4bBaseService.PollS4BConversations();
-                    if (refresh)
+                    if (Settings != null)
                     {
-                        // Timed-out ended calls are cleaned up only on a tick that already
-                        // refreshes. removeOuttimed returning true leaves refresh true, so its
-                        // result does not change the outcome here.
+                        refresh = s4bBaseService.PollS4BConversations();
+                        // Timed-out ended calls are cleaned up on every tick, also when the client
+                        // reports no conversation; a removed call is a change to upload.
                         if (endedCalls.removeOuttimed())
                         {
                             refresh = true;
                         }
-                    }
-                    long curTicks = DateTime.Now.Ticks / 10000;
+                        long curTicks = DateTime.Now.Ticks / 10000;
 
-                    // Ticks are 100 ns units, so dividing by 10000 gives milliseconds. The server
-                    // is polled once the interval has passed (with 10 ms slack) or at once when
-                    // something changed locally. The non-short-circuit | evaluates both sides,
-                    // which here only compare values.
-                    if (nextPoll <= curTicks - 10 | refresh)
-                    {
-                        // Schedules the next server read OCTIWSPollInterval milliseconds ahead,
-                        // e.g. with 2000 the next read happens no earlier than about four 500 ms
-                        // ticks later.
-                        nextPoll = curTicks + s4bBaseService.OCTIWSPollInterval;
-
-                        OpenCTICommands lcs = CDCOCTILib.Impl.WSCom.readCommands(WebServiceURL, WebServiceUser, WebServicePassword, DEFAULT_TIMEOUT_IN_MS);
-                        if (lcs != null)
+                        // Ticks are 100 ns units, so dividing by 10000 gives milliseconds. The server
+                        // is polled once the interval has passed (with 10 ms slack) or at once when
+                        // something changed locally. The non-short-circuit | evaluates both sides,
+                        // which here only compare values.
+                        if (nextPoll <= curTicks - 10 | refresh)
                         {
-                            if (lcs.Count > 0)
+                            // Schedules the next server read OCTIWSPollInterval milliseconds ahead,
+                            // e.g. with 2000 the next read happens no earlier than about four 500 ms
+                            // ticks later.
+                            nextPoll = curTicks + s4bBaseService.OCTIWSPollInterval;
+
+                            OpenCTICommands lcs = CDCOCTILib.Impl.WSCom.readCommands(WebServiceURL, WebServiceUser, WebServicePassword, DEFAULT_TIMEOUT_IN_MS);
+                            if (lcs != null)
                             {
-                                log.Info("Read " + lcs.Count + " commands from server");
-                                foreach (OpenCTICommand cmd in lcs)
+                                if (lcs.Count > 0)
                                 {
-                                    string reason = "";
-                                    // Obsolescence is judged with ServerDelta so a clock skew
-                                    // between server and client does not discard valid commands or
-                                    // keep stale ones.
-                                    if (!cmd.isObsolete(ServerDelta, out reason))
+                                    log.Info("Read " + lcs.Count + " commands from server");
+                                    foreach (OpenCTICommand cmd in lcs)
                                     {
-                                        // Commands are deduplicated by CommandId across polls, so
-                                        // a command the server returns again is processed only
-                                        // once.
-                                        if (!Commands.ExistsByCommandId(cmd.CommandId))
+                                        string reason = "";
+                                        // Obsolescence is judged with ServerDelta so a clock skew
+                                        // between server and client does not discard valid commands or
+                                        // keep stale ones.
+                                        if (!cmd.isObsolete(ServerDelta, out reason))
                                         {
-                                            refresh = true;
-                                            Commands.AddToList(cmd);
-                                            s4bBaseService.processCommand(cmd);
-                                            // Settings are re-read after processCommand has
-                                            // already run for this command.
-                                            if (cmd.Perform == OpenCTICommand.CMD_REFRESH_SETTINGS)
+                                            // Commands are deduplicated by CommandId across polls, so
+                                            // a command the server returns again is processed only
+                                            // once.
+                                            if (!Commands.ExistsByCommandId(cmd.CommandId))
                                             {
-                                                log.Debug("Got command to refresh settings...");
-                                                doReadSettings();
+                                                refresh = true;
+                                                Commands.AddToList(cmd);
+                                                s4bBaseService.processCommand(cmd);
+                                                // Settings are re-read after processCommand has
+                                                // already run for this command.
+                                                if (cmd.Perform == OpenCTICommand.CMD_REFRESH_SETTINGS)
+                                                {
+                                                    log.Debug("Got command to refresh settings...");
+                                                    doReadSettings();
+                                                }
+                                            }
+                                            else
+                                            {
+                                                log.Info($"Ignoring already managed command { cmd.CommandId } for call { cmd.CallId }");
                                             }
                                         }
                                         else
                                         {
-                                            log.Info($"Ignoring already managed command { cmd.CommandId } for call { cmd.CallId }");
+                                            log.Debug($"Ignoring obsolete command { cmd.CommandId } for call { cmd.CallId }({reason})");
                                         }
-                                    }
-                                    else
-                                    {
-                                        log.Debug($"Ignoring obsolete command { cmd.CommandId } for call { cmd.CallId }({reason})");
                                     }
                                 }
                             }
+                            else
+                            {
+                                log.Error($"Can not read commands from { WebServiceURL } for { WebServiceUser }");
+                            }
                         }
-                        else
+                        if (refresh)
                         {
-                            log.Error($"Can not read commands from { WebServiceURL } for { WebServiceUser }");
+                            // Resetting the counter after a status upload keeps the regular status log
+                            // 60 ticks (about 30 seconds at 500 ms) after the last change.
+                            timerCount = 0;
+                            OpenCTIObject.logMe("Client-Status before updating...");
+                            string value = String.Empty;
+                            // The version entry is added once and then kept; the Add would throw if
+                            // the key were already present, which the TryGetValue check prevents.
+                            if (!OpenCTIObject.Head.OCTISettings.TryGetValue("OCTIVersion", out value))
+                            {
+                                log.Debug("Add octi version to OCTISettings");
+                                OpenCTIObject.Head.OCTISettings.Add("OCTIVersion", Assembly.GetEntryAssembly().GetName().Version.ToString());
+                            }
+                            CDCOCTILib.Impl.WSCom.updateStatus(OpenCTIObject, WebServiceURL, WebServiceUser, DEFAULT_TIMEOUT_IN_MS);
                         }
-                    }
-                    if (refresh)
-                    {
-                        // Resetting the counter after a status upload keeps the regular status log
-                        // 60 ticks (about 30 seconds at 500 ms) after the last change.
-                        timerCount = 0;
-                        OpenCTIObject.logMe("Client-Status before updating...");
-                        string value = String.Empty;
-                        // The version entry is added once and then kept; the Add would throw if
-                        // the key were already present, which the TryGetValue check prevents.
-                        if (!OpenCTIObject.Head.OCTISettings.TryGetValue("OCTIVersion", out value))
+                        else if (timerCount >= TIMER_COUNTER_TO_LOG)
                         {
-                            log.Debug("Add octi version to OCTISettings");
-                            OpenCTIObject.Head.OCTISettings.Add("OCTIVersion", Assembly.GetEntryAssembly().GetName().Version.ToString());
+                            timerCount = 0;
+                            OpenCTIObject.logMe("regular Client-Status...");
                         }
-                        CDCOCTILib.Impl.WSCom.updateStatus(OpenCTIObject, WebServiceURL, WebServiceUser, DEFAULT_TIMEOUT_IN_MS);
-                    }
-                    else if (timerCount >= TIMER_COUNTER_TO_LOG)
-                    {
-                        timerCount = 0;
-                        OpenCTIObject.logMe("regular Client-Status...");
                     }
                 }
             }
-            // Re-arming happens only here, so an exception escaping anywhere above ends polling
-            // for good.
+            catch (Exception ex)
+            {
+                log.Error("Error in poll timer tick", ex);
+            }
+            // Re-arming happens only here, after any exception of the tick is logged, so polling
+            // goes on.
             _polltimer.Change(TIME_INTERVAL_IN_MILLISECONDS, Timeout.Infinite);
         }
         private void doReadSettings()

@@ -99,6 +99,14 @@ namespace S4BOCTILib.Tests
         public void HoldOfUnmanagedCallAndUnsupportedCommandsAnswerFalse()
         {
             Assert.False(Process(OpenCTIEnum.ActionType.ACTION_CALLHOLD, callId: "99"));
+            // a call the client does not have is neither answered nor held
+            Assert.False(Process(OpenCTIEnum.ActionType.ACTION_ANSWERCALL, callId: "98"));
+            Assert.Null(Action("98"));
+            WriteCalls("7|ctdIncoming|ctsConnected|+4930999|sip:me");
+            Process(OpenCTIEnum.ActionType.ACTION_ANSWERCALL, callId: "7");
+            WriteCalls();
+            Assert.False(Process(OpenCTIEnum.ActionType.ACTION_CALLHOLD, callId: "7"));
+            Assert.Equal((int)OpenCTIEnum.CallState.ANSWERCALL_SUCCESS, Action("7").Perform);
             Assert.False(Process(OpenCTIEnum.ActionType.ACTION_TRANSFER_START, callId: "1", number: "200"));
             Assert.False(Process(OpenCTIEnum.ActionType.ACTION_TRANSFER_COMPLETE, callId: "1"));
             Assert.False(Process(OpenCTIEnum.ActionType.ACTION_TRANSFER_BLIND, callId: "1", number: "200"));

@@ -94,6 +94,10 @@ namespace S4BOCTILib.Tests
 
             Assert.True(service.processCommand(new OpenCTICommand { CommandId = "c2", Perform = (int)OpenCTIEnum.ActionType.ACTION_HANGUPCALL, CallId = "1" }));
             Assert.Equal("8|ctdOutgoing|ctsTerminated|tel:+49304455|sip:me", CallLines()[0]);
+
+            // addresses without digits are no match for each other
+            Poll("10|ctdOutgoing|ctsOnHook|sip:carol@example.local|sip:me", "11|ctdOutgoing|ctsOnHook|sip:bob@example.local|sip:me");
+            Assert.Equal("sip:bob@example.local", Action("11").Call.DialedNumber.Number);
         }
 
         [Fact]
@@ -131,6 +135,8 @@ namespace S4BOCTILib.Tests
             Poll("7|ctdIncoming|ctsOffering|0049309999|sip:me");
             Assert.Equal("+49309999", Action("7").Call.DialedNumber.Number);
             Assert.Equal("sip:me", Action("7").Call.CallerNumber.Number);
+            Poll("7|ctdIncoming|ctsConnected|0049309999|sip:me");
+            Assert.Equal("+49309999", Action("7").Call.DialedNumber.Number);
         }
     }
 }

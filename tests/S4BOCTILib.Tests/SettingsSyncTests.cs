@@ -56,7 +56,9 @@ namespace S4BOCTILib.Tests
         [InlineData("", "", "", "", "", "", "1", "", "")]
         public void PrefixSettingsBecomePresets(string incAdd, string outAdd, string incRem, string outRem, string presetIn, string presetOut, string presetMode, string cut, string prefix)
         {
-            S4BBaseService.addPrefixInbound = "";
+            // an earlier sync's inbound cut and prefix
+            S4BBaseService.cutAtInbound = "+";
+            S4BBaseService.addPrefixInbound = "00";
             bool changed;
             Assert.True(service.syncIncOutRemAddInS4BRegistry(incAdd, outAdd, incRem, outRem, out changed));
             Assert.Equal(new object[] { presetIn, presetOut, presetMode, cut, prefix },

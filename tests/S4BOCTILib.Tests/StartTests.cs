@@ -4,6 +4,7 @@ using System.IO;
 using System.Text;
 using System.Threading;
 using Microsoft.Win32;
+using OpenCTILibrary.Domain.Entities;
 using S4BOCTILib.Domain.Entities;
 using Xunit;
 
@@ -83,6 +84,17 @@ namespace S4BOCTILib.Tests
                 WebServiceFixture.WaitFor(() => S4BPhoneNumber.LocalCountryCode == "33", "the registry's country code");
                 StopPolling();
             }
+        }
+
+        [Fact]
+        public void PollingGoesOnAfterAFailedTick()
+        {
+            // a test host has no entry assembly, so each tick that uploads the status fails here
+            Start(ws.BaseUrl + "/Switch/", ws.BaseUrl + "/OCTI/", "alice");
+            WriteCalls("5|ctdIncoming|ctsOffering|tel:+4930123|sip:alice@example.local");
+            WebServiceFixture.WaitFor(() => Action("5") != null, "the ringing call");
+            WriteCalls("5|ctdIncoming|ctsConnected|tel:+4930123|sip:alice@example.local");
+            WebServiceFixture.WaitFor(() => Action("5").Perform == (int)ActionType.ANSWER, "the answered call");
         }
 
         /// <summary>

@@ -344,13 +344,13 @@ namespace CDCOCTILib.Impl
                     if (s.IndexOf("{ \"result\": false") == 0)
                     {
                         retval = true;
-                        // Example: for { "result": false, "x"} the string has 24 characters and
-                        // the prefix 17, so extra is 6. The Substring takes 5 characters, which is
-                        // , "x".
+                        // Example: for { "result": false, "x"} the string has 23 characters and
+                        // the prefix 17, so extra is 5. The Substring takes those 5 characters,
+                        // which is , "x".
                         int extra = s.Length - "{ \"result\": false".Length - 1; // minus geschweifte Klammer zu
                         if (extra > 0)
                         {
-                            errmsg = s.Substring("{ \"result\": false".Length, extra-1);
+                            errmsg = s.Substring("{ \"result\": false".Length, extra);
                             if (errmsg.Left(1) == ",")
                                 errmsg = errmsg.Right(errmsg.Length - 1).Trim();
                             else

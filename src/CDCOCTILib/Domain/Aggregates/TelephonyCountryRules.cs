@@ -52,9 +52,11 @@ namespace CDCOCTILib.Domain.Aggregates
         public bool LoadGlobalTelephonyRules()
         {
             bool retval = false;
+            RegistryKey key = null;
+            RegistryKey key2 = null;
             try
             {
-                RegistryKey key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+                key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
 
                 // The 32-bit view is only tried if opening the 64-bit view returns null.
                 if (key == null)
@@ -67,7 +69,7 @@ namespace CDCOCTILib.Domain.Aggregates
                     log.Debug("TelephonyCountryRules.LoadGlobalTelephonyRules read from 64bit registry");
                 }
           
-                RegistryKey key2 = key.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Telephony\Country List");
+                key2 = key.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Telephony\Country List");
                 if (key2 == null)
                 {
                     // Falls back to the alternative key name for the country list.
@@ -105,6 +107,11 @@ namespace CDCOCTILib.Domain.Aggregates
             {
                 log.Error("Error loading Country Lists from Registry", ex);
                 retval = false;
+            }
+            finally
+            {
+                key2?.Close();
+                key?.Close();
             }
             return retval;
         }

@@ -103,8 +103,8 @@ namespace S4BOCTILib.Domain.Services
         /// <summary>
         /// Three comparisons, from strict to loose: trimmed text, digits only, then digits without
         /// leading zeros. Each one is tried against both Number and LocalNumber. Example: "+49 30
-        /// 123" and "004930123" both reduce to "4930123" at the last step. Any exception is logged
-        /// and gives false.
+        /// 123" and "004930123" both reduce to "4930123" at the last step. An S4B no that reduces to
+        /// nothing matches no number at the last two steps. Any exception is logged and gives false.
         /// </summary>
         private bool matchesTelNoForSwitchDetection(string s4b_no, OpenCTIObject_Number sf_no)
         {
@@ -129,8 +129,9 @@ namespace S4BOCTILib.Domain.Services
 
                         if (nextComparisonNec)
                         {
-                            if (onlyDigits(s4b_no) == onlyDigits(sf_no.Number) ||
-                                onlyDigits(s4b_no) == onlyDigits(sf_no.LocalNumber))
+                            if (onlyDigits(s4b_no) != "" &&
+                                (onlyDigits(s4b_no) == onlyDigits(sf_no.Number) ||
+                                 onlyDigits(s4b_no) == onlyDigits(sf_no.LocalNumber)))
                             {
                                 retValue = true;
                                 nextComparisonNec = false;
@@ -139,8 +140,9 @@ namespace S4BOCTILib.Domain.Services
 
                         if (nextComparisonNec)
                         {
-                            if (withoutLeadingZeroes(s4b_no) == withoutLeadingZeroes(sf_no.Number) ||
-                                withoutLeadingZeroes(s4b_no) == withoutLeadingZeroes(sf_no.LocalNumber))
+                            if (withoutLeadingZeroes(s4b_no) != "" &&
+                                (withoutLeadingZeroes(s4b_no) == withoutLeadingZeroes(sf_no.Number) ||
+                                 withoutLeadingZeroes(s4b_no) == withoutLeadingZeroes(sf_no.LocalNumber)))
                             {
                                 retValue = true;
                                 nextComparisonNec = false;

@@ -477,12 +477,14 @@ namespace S4BOCTILib.Domain.Services
 
                 #endregion
                 // Create OCTI subfolder if it doesn't exist
-                var registryKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(profilepath, true);
+                using var registryKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(profilepath, true);
                 if (registryKey != null)
                 {
-                    if (registryKey.OpenSubKey("OCTI") == null)
+                    using var octiKey = registryKey.OpenSubKey("OCTI");
+                    if (octiKey == null)
                     {
-                        if (registryKey.CreateSubKey("OCTI") != null)
+                        using var createdKey = registryKey.CreateSubKey("OCTI");
+                        if (createdKey != null)
                         {
                             log.Debug("Successfully created OCTI subfolder in registry");
                         }
@@ -728,39 +730,42 @@ namespace S4BOCTILib.Domain.Services
                 }
 
                 // If the call was properly executed, add its ID to the OCTI list of managed calls
-                try
+                if (retval)
                 {
-                    OpenCTIObject_Action existingAction = S4BOCTI.getActionByCallID(callID.ToString());
-                    if (existingAction == null)
+                    try
                     {
-                        // Create Call object
-                        OpenCTIObject_Call aotCall = new OpenCTIObject_Call();
-                        aotCall.CallId = callID.ToString();
-                        aotCall.DialedNumber = new OpenCTIObject_Number();
-                        aotCall.CallDirection = (int)OpenCTIEnum.CallDirection.Inbound;
+                        OpenCTIObject_Action existingAction = S4BOCTI.getActionByCallID(callID.ToString());
+                        if (existingAction == null)
+                        {
+                            // Create Call object
+                            OpenCTIObject_Call aotCall = new OpenCTIObject_Call();
+                            aotCall.CallId = callID.ToString();
+                            aotCall.DialedNumber = new OpenCTIObject_Number();
+                            aotCall.CallDirection = (int)OpenCTIEnum.CallDirection.Inbound;
 
-                        // Create Action that transforms to Action_CallManaged
-                        existingAction = new OpenCTIObject_Action();
-                        existingAction.Perform = (int)OpenCTIEnum.CallState.ANSWERCALL_SUCCESS;
-                        existingAction.Call = aotCall;
-                        aotCall.Params.Add("MirageCallId", OpenCTIObject_Call.GenerateMirageCallId(aotCall, S4BOCTI.WebServiceUser));
+                            // Create Action that transforms to Action_CallManaged
+                            existingAction = new OpenCTIObject_Action();
+                            existingAction.Perform = (int)OpenCTIEnum.CallState.ANSWERCALL_SUCCESS;
+                            existingAction.Call = aotCall;
+                            aotCall.Params.Add("MirageCallId", OpenCTIObject_Call.GenerateMirageCallId(aotCall, S4BOCTI.WebServiceUser));
 
-                        // add the action to the list of actions
-                        S4BOCTI.OpenCTIObject.Actions.Add(existingAction);
-                        retval = true;
+                            // add the action to the list of actions
+                            S4BOCTI.OpenCTIObject.Actions.Add(existingAction);
+                            retval = true;
+                        }
+                        else
+                        {
+                            log.Debug("Action for call " + callID + " to answer already exists!");
+                            existingAction.Perform = (int)OpenCTIEnum.CallState.ANSWERCALL_SUCCESS;
+                            OpenCTILibrary.Domain.Services.OpenCTIObject_CallService.AnswerCall(existingAction.Call);
+                            retval = true;
+                        }
                     }
-                    else
+                    catch (Exception ex)
                     {
-                        log.Debug("Action for call " + callID + " to answer already exists!");
-                        existingAction.Perform = (int)OpenCTIEnum.CallState.ANSWERCALL_SUCCESS;
-                        OpenCTILibrary.Domain.Services.OpenCTIObject_CallService.AnswerCall(existingAction.Call);
-                        retval = true;
+                        log.Error("Creating ACTION_ANSWERCALL of call " + callID + " failed", ex);
+                        retval = false;
                     }
-                }
-                catch (Exception ex)
-                {
-                    log.Error("Creating ACTION_ANSWERCALL of call " + callID + " failed", ex);
-                    retval = false;
                 }
             }
             catch (Exception ex)
@@ -886,8 +891,8 @@ namespace S4BOCTILib.Domain.Services
                 OpenCTIObject_Action existingAction = S4BOCTI.getActionByCallID(callID.ToString());
                 if (existingAction != null)
                 {
-                    existingAction.Perform = (int)OpenCTIEnum.CallState.CALLHOLD_SUCCESS;
-                    retval = true;
+                    if (successfulS4BHold) existingAction.Perform = (int)OpenCTIEnum.CallState.CALLHOLD_SUCCESS;
+                    retval = successfulS4BHold;
                 }
                 else
                 {
@@ -1197,7 +1202,7 @@ namespace S4BOCTILib.Domain.Services
                 // If registry settings were changed, set DALRIVIK to RestartDALRIVIK to apply settings
                 if (restartDalrivikNecessary)
                 {
-                    var registryKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(dalrivikRegistryBasePath, true);
+                    using var registryKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(dalrivikRegistryBasePath, true);
                     if (registryKey != null)
                     {
                         registryKey.SetValue("RestartDALRIVIK", "1");
@@ -1212,6 +1217,7 @@ namespace S4BOCTILib.Domain.Services
             catch (Exception ex)
             {
                 log.Error("Syncing Settings with S4B Registry failed", ex);
+                successful = false;
             }
             return successful;
         }
@@ -1427,6 +1433,7 @@ namespace S4BOCTILib.Domain.Services
                 successful &= S4BBaseService.setInS4BRegistry(dalrivikRegistryBasePath, "PresetMode", "1", out valueHasChanged, true);
                 valsHaveChanged |= valueHasChanged;
                 cutAtInbound = "";
+                addPrefixInbound = "";
             }
 
             if (!String.IsNullOrEmpty(cutAtInbound))
@@ -1451,7 +1458,7 @@ namespace S4BOCTILib.Domain.Services
 
             try
             {
-                Microsoft.Win32.RegistryKey cdckey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Control Panel\International", false);
+                using Microsoft.Win32.RegistryKey cdckey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Control Panel\International", false);
                 if (cdckey != null)
                 {
                     if (cdckey.GetValue("iCountry") != null)
@@ -1510,11 +1517,12 @@ namespace S4BOCTILib.Domain.Services
 
                 string oldvalue = "";
                 bool foundinLocalMachine = false;
-                Microsoft.Win32.RegistryKey newkey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(basePath, true);
+                using Microsoft.Win32.RegistryKey newkey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(basePath, true);
                 if (newkey != null)
                 {
                     // store the (old) value of the target key
-                    Microsoft.Win32.RegistryKey targetkey = inOCTIarea ? Microsoft.Win32.Registry.CurrentUser.OpenSubKey(basePath + @"\OCTI") ?? newkey : newkey;
+                    using Microsoft.Win32.RegistryKey octikey = inOCTIarea ? Microsoft.Win32.Registry.CurrentUser.OpenSubKey(basePath + @"\OCTI") : null;
+                    Microsoft.Win32.RegistryKey targetkey = octikey ?? newkey;
                     if (targetkey.GetValue(regKeyName) != null)
                     {
                         oldvalue = (string)targetkey.GetValue(regKeyName);
@@ -1522,7 +1530,7 @@ namespace S4BOCTILib.Domain.Services
                     else
                     {
                         // Value is not defined in CurrentUser part of registry, get from LocalMachine (is defaultprofile from LocalMachine and can not be overwritten)
-                        Microsoft.Win32.RegistryKey localkey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(basePath, false);
+                        using Microsoft.Win32.RegistryKey localkey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(basePath, false);
                         if (localkey != null)
                         {
                             if (localkey.GetValue(regKeyName) != null)
@@ -1550,7 +1558,7 @@ namespace S4BOCTILib.Domain.Services
                     {
                         if (inOCTIarea)
                         {
-                            var newkeyOCTI = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(basePath + @"\OCTI", true);
+                            using var newkeyOCTI = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(basePath + @"\OCTI", true);
                             if (newkeyOCTI != null)
                             {
                                 log.Debug("Changing registry value " + regKeyName + " from '" + oldvalue + "' to '" + newValue + "' via OCTI area");

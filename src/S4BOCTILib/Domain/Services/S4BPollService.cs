@@ -322,8 +322,17 @@ namespace S4BOCTILib.Domain.Services
                     if (s4bcall.CallDirection == (int)TH_CallDirection.ctdIncoming)
                     {
                         nCallDirectionNew = (int)CallDirection.INBOUND;
-                        SetNumberAndAlt(callerNumber, s4bcall.CallURI, true, S4BBaseService.cutAtInbound, S4BBaseService.addPrefixInbound, S4BBaseService.addAdditionalParametersIncoming);
-                        SetNumberAndAlt(dialedNumber, s4bcall.MyURI);
+                        // The roles follow useCallerID as when the call was created.
+                        if (!S4BBaseService.useCallerID)
+                        {
+                            SetNumberAndAlt(callerNumber, s4bcall.CallURI, true, S4BBaseService.cutAtInbound, S4BBaseService.addPrefixInbound, S4BBaseService.addAdditionalParametersIncoming);
+                            SetNumberAndAlt(dialedNumber, s4bcall.MyURI);
+                        }
+                        else
+                        {
+                            SetNumberAndAlt(dialedNumber, s4bcall.CallURI, true, S4BBaseService.cutAtInbound, S4BBaseService.addPrefixInbound, S4BBaseService.addAdditionalParametersIncoming);
+                            SetNumberAndAlt(callerNumber, s4bcall.MyURI);
+                        }
                     }
                     else
                     {
