@@ -8,7 +8,7 @@ using Xunit;
 namespace S4BOCTILib.Tests
 {
     /// <summary>
-    /// J3: the CRM's commands carried out on the S4B client.
+    /// The CRM's commands carried out on the S4B client.
     /// </summary>
     public class CommandTests : S4BTestBase
     {

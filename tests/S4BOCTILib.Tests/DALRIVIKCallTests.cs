@@ -5,7 +5,7 @@ using Xunit;
 namespace S4BOCTILib.Tests
 {
     /// <summary>
-    /// J9: a call read from DALRIVIK's XML.
+    /// A call read from DALRIVIK's XML.
     /// </summary>
     public class DALRIVIKCallTests
     {

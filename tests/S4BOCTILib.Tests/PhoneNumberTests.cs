@@ -6,7 +6,7 @@ using Xunit;
 namespace S4BOCTILib.Tests
 {
     /// <summary>
-    /// J7 and J8: phone numbers parsed with the country rules of the registry.
+    /// Phone numbers parsed with the country rules of the registry.
     /// </summary>
     public class PhoneNumberTests
     {

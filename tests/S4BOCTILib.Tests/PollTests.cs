@@ -9,7 +9,7 @@ using Xunit;
 namespace S4BOCTILib.Tests
 {
     /// <summary>
-    /// J4: the S4B client's calls turned into managed call actions.
+    /// The S4B client's calls turned into managed call actions.
     /// </summary>
     public class PollTests : S4BTestBase
     {

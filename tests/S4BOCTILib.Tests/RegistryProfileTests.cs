@@ -7,7 +7,7 @@ using Xunit;
 namespace S4BOCTILib.Tests
 {
     /// <summary>
-    /// J10: the profile in the registry.
+    /// The profile in the registry.
     /// </summary>
     public class RegistryProfileTests : S4BTestBase
     {

@@ -10,7 +10,7 @@ using Xunit;
 namespace S4BOCTILib.Tests
 {
     /// <summary>
-    /// J2: the CRM's settings written to the profile's OCTI area.
+    /// The CRM's settings written to the profile's OCTI area.
     /// </summary>
     public class SettingsSyncTests : S4BTestBase
     {

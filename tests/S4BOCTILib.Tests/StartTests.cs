@@ -11,7 +11,7 @@ using Xunit;
 namespace S4BOCTILib.Tests
 {
     /// <summary>
-    /// J1, J2 and J5 (and with them J3 and J4) from the start: S4BOCTI created as the start
+    /// The start, settings, commands, calls and status uploads: S4BOCTI created as the start
     /// program creates it, against the web service stand-in. The first S4BOCTI starts the one poll
     /// timer of the process; each test points it at its own start and stops it again at its end.
     /// </summary>

@@ -11,7 +11,7 @@ using Xunit;
 namespace S4BOCTILib.Tests
 {
     /// <summary>
-    /// J6: the web service client against the web service stand-in.
+    /// The web service client against the web service stand-in.
     /// </summary>
     public class WSComTests : IClassFixture<WebServiceFixture>
     {

@@ -48,7 +48,6 @@ namespace CDCOCTILib.Impl
             proxypassword = proxy_pw;
         }
 
-        //WSCom.readSettings
         public static OpenCTISettings readSettings(string url, string user, string password, int timeoutInMS, string octiversion)
         {
             OpenCTISettings retval = null;
@@ -126,7 +125,6 @@ namespace CDCOCTILib.Impl
             return retval;
         }
 
-        //WSCom.readCommands
         public static OpenCTICommands readCommands(string url, string user, string password, int timeoutInMS)
         {
             OpenCTICommands retval = null;
@@ -194,7 +192,6 @@ namespace CDCOCTILib.Impl
             return retval;
         }
 
-        //WSCom.updateStatus
         public static bool updateStatus(OpenCTIObject obj, string url, string user, int timeoutInMS)
         {
             bool retval = false;
@@ -489,7 +486,6 @@ namespace CDCOCTILib.Impl
             }
         }
 
-        //WSCom.urlenc
         public static string urlenc(string s)
         {
             return HttpUtility.UrlEncode(s);
