@@ -62,7 +62,7 @@ namespace S4BOCTILib
                 {
                     _s4bBaseService = new S4BBaseService(OCTIWSVersion, endedCalls, dialedNumbers, switchedCallIds);
                 }
-                return _s4bBaseService; ;
+                return _s4bBaseService;
             }
         }
 

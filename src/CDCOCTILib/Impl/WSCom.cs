@@ -67,7 +67,7 @@ namespace CDCOCTILib.Impl
                 using (var reader = new StreamReader(request.GetResponse().GetResponseStream()))
                 {
                     response = reader.ReadToEnd();
-                };
+                }
                 // Keeps only the text after "temp(". The next step drops the last two characters.
                 // For example, temp([..]); becomes [..].
                 response = SWBase.NET.SWUtil.getStrFrom(response, "temp(", "");
@@ -143,7 +143,7 @@ namespace CDCOCTILib.Impl
                 using (var reader = new StreamReader(request.GetResponse().GetResponseStream()))
                 {
                     response = reader.ReadToEnd();
-                };
+                }
                 response = SWBase.NET.SWUtil.getStrFrom(response, "temp(", "");
                 if (!String.IsNullOrEmpty(response))
                     response = response.Left(response.Length - 2); //2 mehr: Klammer zu und Semikolon
@@ -218,7 +218,7 @@ namespace CDCOCTILib.Impl
                 {
                     response = reader.ReadToEnd();
                     log.Debug("Updating Status returns: " + response);
-                };
+                }
                 retval = true;
                 countTimeouts = 0;
             }
@@ -296,7 +296,7 @@ namespace CDCOCTILib.Impl
                 {
                     response = reader.ReadToEnd();
                     log.Debug("Updating CallHistory returns: " + response);
-                };
+                }
                 retval = true;
                 countTimeouts = 0;
             }
@@ -387,7 +387,7 @@ namespace CDCOCTILib.Impl
                 using (var reader = new StreamReader(request.GetResponse().GetResponseStream()))
                 {
                     response = reader.ReadToEnd();
-                };
+                }
                 response = SWBase.NET.SWUtil.getStrFrom(response, "temp(", "");
                 if (!String.IsNullOrEmpty(response))
                     response = response.Left(response.Length - 2); //2 mehr: Klammer zu und Semikolon
@@ -437,7 +437,7 @@ namespace CDCOCTILib.Impl
                 using (var reader = new StreamReader(request.GetResponse().GetResponseStream()))
                 {
                     response = reader.ReadToEnd();
-                };
+                }
                 response = SWBase.NET.SWUtil.getStrFrom(response, "temp(", "");
                 if (!String.IsNullOrEmpty(response))
                     response = response.Left(response.Length - 2); //2 mehr: Klammer zu und Semikolon

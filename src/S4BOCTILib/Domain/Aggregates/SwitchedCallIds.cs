@@ -91,9 +91,7 @@ namespace S4BOCTILib.Domain.Aggregates
             {
                 if (cid.callIdS4B == s4b_callid)
                 {
-                    // The object cast forces a reference comparison, bypassing any == operator the
-                    // action type may define.
-                    if ((object)cid.action != null)
+                    if (cid.action != null)
                     {
                         log.Debug("Found and use Action " + cid.action.Call.CallId + "  for S4B CallId " + s4b_callid + "...");
                         action = cid.action;

@@ -215,7 +215,7 @@ namespace S4BOCTILib.Domain.Entities
 
         public string getFormat1()
         {
-            string theFormat = LocalInterRule + CountryCode + AreaCode + LocalNumber; ;
+            string theFormat = LocalInterRule + CountryCode + AreaCode + LocalNumber;
             return theFormat;
         }
 

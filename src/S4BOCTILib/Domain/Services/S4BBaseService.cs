@@ -704,7 +704,7 @@ namespace S4BOCTILib.Domain.Services
             {
                 // Check, if call was previously hold
                 bool comesFromHold = false;
-                OpenCTILibrary.Domain.Entities.OpenCTIObject_Action oldACTION = S4BOCTI.getActionByCallID(callID.ToString());
+                OpenCTILibrary.Domain.Entities.OpenCTIObject_Action oldACTION = S4BOCTI.getActionByCallID(callID);
                 if (oldACTION != null)
                 {
                     comesFromHold = oldACTION.Perform == (int)OpenCTIEnum.CallState.CALLHOLD_SUCCESS;
@@ -734,12 +734,12 @@ namespace S4BOCTILib.Domain.Services
                 {
                     try
                     {
-                        OpenCTIObject_Action existingAction = S4BOCTI.getActionByCallID(callID.ToString());
+                        OpenCTIObject_Action existingAction = S4BOCTI.getActionByCallID(callID);
                         if (existingAction == null)
                         {
                             // Create Call object
                             OpenCTIObject_Call aotCall = new OpenCTIObject_Call();
-                            aotCall.CallId = callID.ToString();
+                            aotCall.CallId = callID;
                             aotCall.DialedNumber = new OpenCTIObject_Number();
                             aotCall.CallDirection = (int)OpenCTIEnum.CallDirection.Inbound;
 
@@ -888,7 +888,7 @@ namespace S4BOCTILib.Domain.Services
                 successfulS4BHold = S4BConvManager.HoldCall(s4b_callid) == 0;
                 log.Debug("Holding call " + getCallIdForLog(callID, s4b_callid) + " using S4B returns " + successfulS4BHold.ToString());
 
-                OpenCTIObject_Action existingAction = S4BOCTI.getActionByCallID(callID.ToString());
+                OpenCTIObject_Action existingAction = S4BOCTI.getActionByCallID(callID);
                 if (existingAction != null)
                 {
                     if (successfulS4BHold) existingAction.Perform = (int)OpenCTIEnum.CallState.CALLHOLD_SUCCESS;
@@ -979,7 +979,7 @@ namespace S4BOCTILib.Domain.Services
                     throw new Exception("UpdateStatus requires a callID!");
                 }
 
-                OpenCTIObject_Action existingAction = S4BOCTI.getActionByCallID(callID.ToString());
+                OpenCTIObject_Action existingAction = S4BOCTI.getActionByCallID(callID);
                 if (existingAction != null)
                 {
                     if (existingAction.Perform != newState)
