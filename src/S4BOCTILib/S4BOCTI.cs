@@ -256,12 +256,11 @@ namespace S4BOCTILib
                         {
                             refresh = true;
                         }
-                        long curTicks = DateTime.Now.Ticks / 10000;
+                        long curTicks = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
 
-                        // Ticks are 100 ns units, so dividing by 10000 gives milliseconds. The server
-                        // is polled once the interval has passed (with 10 ms slack) or at once when
-                        // something changed locally. The non-short-circuit | evaluates both sides,
-                        // which here only compare values.
+                        // The server is polled once the interval has passed (with 10 ms slack) or
+                        // at once when something changed locally. The non-short-circuit |
+                        // evaluates both sides, which here only compare values.
                         if (nextPoll <= curTicks - 10 | refresh)
                         {
                             // Schedules the next server read OCTIWSPollInterval milliseconds ahead,

@@ -236,33 +236,31 @@ namespace S4BOCTILib.Domain.Services
                             SetNumberAndAlt(dialedNumber, s4bcall.CallURI);
                         }
 
-                        // The numeric states are compared against the raw softphone values. The
-                        // inline comments name the matching TH_CallState members.
                         switch (s4bcall.CallState)
                         {
-                            case 10://TH_CallState.ctsOnHook:
+                            case (int)TH_CallState.ctsOnHook:
                                 theAction.Perform = (int)TH_ActionAid.aaRing;
                                 break;
-                            case 20://TH_CallState.ctsConnected:
+                            case (int)TH_CallState.ctsConnected:
                                 theAction.Perform = (int)TH_ActionAid.aaAnswer;
                                 // A call first seen already connected is answered in the CRM at
                                 // once, with no ring step.
                                 OpenCTIObject_CallService.AnswerCall(newCall);
                                 break;
-                            case 40://TH_CallState.ctsTerminated:
+                            case (int)TH_CallState.ctsTerminated:
                                 theAction.Perform = (int)TH_ActionAid.aaHangUp;
                                 OpenCTIObject_CallService.EndCall(newCall);
                                 break;
-                            case 30://TH_CallState.ctsOnHold:
+                            case (int)TH_CallState.ctsOnHold:
                                 theAction.Perform = (int)TH_ActionAid.aaHold;
                                 break;
-                            case 0://TH_CallState.ctsIdle:
+                            case (int)TH_CallState.ctsIdle:
                                 theAction.Perform = (int)TH_ActionAid.aaRing;
                                 break;
-                            case 50://TH_CallState.ctsTerminating:
+                            case (int)TH_CallState.ctsTerminating:
                                 theAction.Perform = (int)TH_ActionAid.aaHangUp;
                                 break;
-                            case 5://TH_CallState.ctsOffering:
+                            case (int)TH_CallState.ctsOffering:
                                 theAction.Perform = (int)TH_ActionAid.aaRing;
                                 break;
                             default:
@@ -369,34 +367,32 @@ namespace S4BOCTILib.Domain.Services
 
                     switch (s4bcall.CallState)
                     {
-                        case 0://TH_CallState.ctsIdle:
-                        case 5://TH_CallState.ctsOffering:
-                        case 10://TH_CallState.ctsOnHook:
+                        case (int)TH_CallState.ctsIdle:
+                        case (int)TH_CallState.ctsOffering:
+                        case (int)TH_CallState.ctsOnHook:
 
-                            // The inner cases use the numeric ActionType values. The inline
-                            // comments give the related TH_ActionAid names.
                             switch (theAction.Perform)
                             {
-                                case 10://aaRing:
-                                case 11://aaRingback:
+                                case (int)TH_ActionAid.aaRing:
+                                case (int)TH_ActionAid.aaRingback:
                                     break;
-                                case 20://aaAnswer:
-                                case 21://aaConnectin:
+                                case (int)TH_ActionAid.aaAnswer:
+                                case (int)TH_ActionAid.aaConnectin:
                                     log.Warn("Call " + theAction.Call.CallId + " is in managed state ANSWER but got ring from S4B");
                                     break;
-                                case 30://aaTransfer:
-                                case 31://aaTransferred:
+                                case (int)TH_ActionAid.aaTransfer:
+                                case (int)TH_ActionAid.aaTransferred:
                                     log.Warn("Call " + theAction.Call.CallId + " is in managed state TRANSFER but got ring from S4B");
                                     break;
-                                case 40://aaHold:
-                                case 41://aaOnHold:
+                                case (int)TH_ActionAid.aaHold:
+                                case (int)TH_ActionAid.aaOnHold:
                                     log.Debug("Call " + theAction.Call.CallId + " is in managed state HOLD but got ring from S4B");
                                     // Ringing after hold moves the action back to RING. Ringing in
                                     // any other managed state leaves it unchanged.
                                     theAction.Perform = (int)ActionType.RING;
                                     break;
-                                case 50://aaHangUp:
-                                case 51://aaDisconnect:
+                                case (int)TH_ActionAid.aaHangUp:
+                                case (int)TH_ActionAid.aaDisconnect:
                                     log.Warn("Call " + theAction.Call.CallId + " is in managed state HANGUP but got ring from S4B");
                                     break;
                                 default:
@@ -405,33 +401,33 @@ namespace S4BOCTILib.Domain.Services
 
                             }
                             break;
-                        case 20://TH_CallState.ctsConnected:
+                        case (int)TH_CallState.ctsConnected:
                             switch (theAction.Perform)
                             {
-                                case 10://aaRing:
-                                case 11://aaRingback:
+                                case (int)TH_ActionAid.aaRing:
+                                case (int)TH_ActionAid.aaRingback:
                                     theAction.Perform = (int)ActionType.ANSWER;
                                     // AnswerCall is repeated on every poll while the call stays
                                     // connected, not only on the transition from ringing.
                                     OpenCTIObject_CallService.AnswerCall(theAction.Call);
                                     break;
-                                case 20://aaAnswer:
-                                case 21://aaConnectin:
+                                case (int)TH_ActionAid.aaAnswer:
+                                case (int)TH_ActionAid.aaConnectin:
                                     OpenCTIObject_CallService.AnswerCall(theAction.Call);
                                     break;
-                                case 30://aaTransfer:
-                                case 31://aaTransferred:
+                                case (int)TH_ActionAid.aaTransfer:
+                                case (int)TH_ActionAid.aaTransferred:
                                     log.Warn("Call " + theAction.Call.CallId + " is in managed state TRANSFER but got active from S4B");
                                     theAction.Perform = (int)ActionType.ANSWER;
                                     break;
-                                case 40://aaHold:
-                                case 41://aaOnHold:
+                                case (int)TH_ActionAid.aaHold:
+                                case (int)TH_ActionAid.aaOnHold:
                                     // Leaving hold for a connected call sets RING, not ANSWER, so
                                     // the next connected poll then moves it on to ANSWER.
                                     theAction.Perform = (int)ActionType.RING;
                                     break;
-                                case 50://aaHangUp:
-                                case 51://aaDisconnect:
+                                case (int)TH_ActionAid.aaHangUp:
+                                case (int)TH_ActionAid.aaDisconnect:
                                     log.Warn("Call " + theAction.Call.CallId + " is in managed state HANGUP but got active from S4B");
                                     break;
                                 default:
@@ -439,8 +435,8 @@ namespace S4BOCTILib.Domain.Services
                                     break;
                             }
                             break;
-                        case 40://TH_CallState.ctsTerminated:
-                        case 50://TH_CallState.ctsTerminating:
+                        case (int)TH_CallState.ctsTerminated:
+                        case (int)TH_CallState.ctsTerminating:
                             // The call is recorded as ended before its action changes. addIfNec
                             // keeps a call id from being added twice.
                             if (endedCalls != null)
@@ -451,25 +447,25 @@ namespace S4BOCTILib.Domain.Services
                             {
                                 // A call that only rang is set to HANGUP without EndCall. EndCall
                                 // is used only for calls that were answered or already hung up.
-                                case 10://aaRing:
-                                case 11://aaRingback:
+                                case (int)TH_ActionAid.aaRing:
+                                case (int)TH_ActionAid.aaRingback:
                                     theAction.Perform = (int)ActionType.HANGUP;
                                     break;
-                                case 20://aaAnswer:
-                                case 21://aaConnectin:
+                                case (int)TH_ActionAid.aaAnswer:
+                                case (int)TH_ActionAid.aaConnectin:
                                     theAction.Perform = (int)ActionType.HANGUP;
                                     OpenCTIObject_CallService.EndCall(theAction.Call);
                                     break;
-                                case 30://aaTransfer:
-                                case 31://aaTransferred:
+                                case (int)TH_ActionAid.aaTransfer:
+                                case (int)TH_ActionAid.aaTransferred:
                                     theAction.Perform = (int)ActionType.HANGUP;
                                     break;
-                                case 40://aaHold:
-                                case 41://aaOnHold:
+                                case (int)TH_ActionAid.aaHold:
+                                case (int)TH_ActionAid.aaOnHold:
                                     theAction.Perform = (int)ActionType.HANGUP;
                                     break;
-                                case 50://aaHangUp:
-                                case 51://aaDisconnect:
+                                case (int)TH_ActionAid.aaHangUp:
+                                case (int)TH_ActionAid.aaDisconnect:
                                     theAction.Perform = (int)ActionType.HANGUP;
                                     // An already hung-up call gets EndCall again on each
                                     // terminating or terminated poll.
@@ -480,27 +476,27 @@ namespace S4BOCTILib.Domain.Services
                                     break;
                             }
                             break;
-                        case 30://TH_CallState.ctsOnHold:
+                        case (int)TH_CallState.ctsOnHold:
                             switch (theAction.Perform)
                             {
-                                case 10://aaRing:
-                                case 11://aaRingback:
+                                case (int)TH_ActionAid.aaRing:
+                                case (int)TH_ActionAid.aaRingback:
                                     theAction.Perform = (int)ActionType.HOLD;
                                     break;
-                                case 20://aaAnswer:
-                                case 21://aaConnectin:
+                                case (int)TH_ActionAid.aaAnswer:
+                                case (int)TH_ActionAid.aaConnectin:
                                     theAction.Perform = (int)ActionType.HOLD;
                                     break;
-                                case 30://aaTransfer:
-                                case 31://aaTransferred:
+                                case (int)TH_ActionAid.aaTransfer:
+                                case (int)TH_ActionAid.aaTransferred:
                                     theAction.Perform = (int)ActionType.HOLD;
                                     break;
-                                case 40://aaHold:
-                                case 41://aaOnHold:
+                                case (int)TH_ActionAid.aaHold:
+                                case (int)TH_ActionAid.aaOnHold:
                                     theAction.Perform = (int)ActionType.HOLD;
                                     break;
-                                case 50://aaHangUp:
-                                case 51://aaDisconnect:
+                                case (int)TH_ActionAid.aaHangUp:
+                                case (int)TH_ActionAid.aaDisconnect:
                                     log.Warn("Call " + theAction.Call.CallId + " is in managed state HANGUP but got on_hold from S4B");
                                     break;
                                 default:
