@@ -256,25 +256,25 @@ namespace S4BOCTILib
                         {
                             refresh = true;
                         }
-                        long curTicks = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
+                        long curMilliseconds = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
 
                         // The server is polled once the interval has passed (with 10 ms slack) or
                         // at once when something changed locally. The non-short-circuit |
                         // evaluates both sides, which here only compare values.
-                        if (nextPoll <= curTicks - 10 | refresh)
+                        if (nextPoll <= curMilliseconds - 10 | refresh)
                         {
                             // Schedules the next server read OCTIWSPollInterval milliseconds ahead,
                             // e.g. with 2000 the next read happens no earlier than about four 500 ms
                             // ticks later.
-                            nextPoll = curTicks + s4bBaseService.OCTIWSPollInterval;
+                            nextPoll = curMilliseconds + s4bBaseService.OCTIWSPollInterval;
 
-                            OpenCTICommands lcs = CDCOCTILib.Impl.WSCom.readCommands(WebServiceURL, WebServiceUser, WebServicePassword, DEFAULT_TIMEOUT_IN_MS);
-                            if (lcs != null)
+                            OpenCTICommands serverCommands = CDCOCTILib.Impl.WSCom.readCommands(WebServiceURL, WebServiceUser, WebServicePassword, DEFAULT_TIMEOUT_IN_MS);
+                            if (serverCommands != null)
                             {
-                                if (lcs.Count > 0)
+                                if (serverCommands.Count > 0)
                                 {
-                                    log.Info("Read " + lcs.Count + " commands from server");
-                                    foreach (OpenCTICommand cmd in lcs)
+                                    log.Info("Read " + serverCommands.Count + " commands from server");
+                                    foreach (OpenCTICommand cmd in serverCommands)
                                     {
                                         string reason = "";
                                         // Obsolescence is judged with ServerDelta so a clock skew

@@ -52,16 +52,16 @@ namespace CDCOCTILib.Domain.Aggregates
         public bool LoadGlobalTelephonyRules()
         {
             bool retval = false;
-            RegistryKey key = null;
-            RegistryKey key2 = null;
+            RegistryKey baseKey = null;
+            RegistryKey countryListKey = null;
             try
             {
-                key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+                baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
 
                 // The 32-bit view is only tried if opening the 64-bit view returns null.
-                if (key == null)
+                if (baseKey == null)
                 {
-                    key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
+                    baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
                     log.Debug("TelephonyCountryRules.LoadGlobalTelephonyRules read from 32bit registry");
                 }
                 else
@@ -69,27 +69,27 @@ namespace CDCOCTILib.Domain.Aggregates
                     log.Debug("TelephonyCountryRules.LoadGlobalTelephonyRules read from 64bit registry");
                 }
           
-                key2 = key.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Telephony\Country List");
-                if (key2 == null)
+                countryListKey = baseKey.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Telephony\Country List");
+                if (countryListKey == null)
                 {
                     // Falls back to the alternative key name for the country list.
-                    key2 = key.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Telephony\Country/region List");
+                    countryListKey = baseKey.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Telephony\Country/region List");
                 }
-                if (key2 != null)
+                if (countryListKey != null)
                 {
-                    foreach (string str in key2.GetSubKeyNames())
+                    foreach (string subKeyName in countryListKey.GetSubKeyNames())
                     {
-                        using (RegistryKey key3 = key2.OpenSubKey(str))
+                        using (RegistryKey countryKey = countryListKey.OpenSubKey(subKeyName))
                         {
                             TelephonyCountryRule rule = new TelephonyCountryRule();
                             // CountryCode uses ToString so that a non-string registry value, such
                             // as a number, still works. The other values are cast and must be
                             // strings.
-                            rule.CountryCode = key3.GetValue("CountryCode", "").ToString();
-                            rule.InternationalRule = (string)key3.GetValue("InternationalRule", "");
-                            rule.LongDistanceRule = (string)key3.GetValue("LongDistanceRule", "");
-                            rule.Name = (string)key3.GetValue("Name", "");
-                            rule.SameAreaRule = (string)key3.GetValue("SameAreaRule", "");
+                            rule.CountryCode = countryKey.GetValue("CountryCode", "").ToString();
+                            rule.InternationalRule = (string)countryKey.GetValue("InternationalRule", "");
+                            rule.LongDistanceRule = (string)countryKey.GetValue("LongDistanceRule", "");
+                            rule.Name = (string)countryKey.GetValue("Name", "");
+                            rule.SameAreaRule = (string)countryKey.GetValue("SameAreaRule", "");
 
                             // Only the first run of digits is kept in each rule. See
                             // GetStrippedNumber.
@@ -110,8 +110,8 @@ namespace CDCOCTILib.Domain.Aggregates
             }
             finally
             {
-                key2?.Close();
-                key?.Close();
+                countryListKey?.Close();
+                baseKey?.Close();
             }
             return retval;
         }
@@ -131,21 +131,21 @@ namespace CDCOCTILib.Domain.Aggregates
         /// </summary>
         public static string GetStrippedNumber(string original)
         {
-            string str = "";
-            bool flag = false;
+            string digits = "";
+            bool inDigits = false;
             foreach (char ch in original)
             {
                 if (char.IsDigit(ch))
                 {
-                    str = str + ch.ToString();
-                    flag = true;
+                    digits = digits + ch.ToString();
+                    inDigits = true;
                 }
-                else if (flag)
+                else if (inDigits)
                 {
                     break;
                 }
             }
-            return str;
+            return digits;
         }
 
     }

@@ -69,14 +69,14 @@ namespace S4BOCTILib.Domain.Entities
 
             //determine phone number type (international, long distance, same area or internal)
             int numberType = NUMBER_FORMAT_TYPE_UNDEFINED;
-            string interCode = "+";
+            string plusPrefix = "+";
 
             string intercode = LocalInterRule;   //eg: 011 (us) or 00 (de/cer)
             string longdistancecode = LocalLongDistRule;     //eg: 1 (us) or 0 (de)
             string sameareacode = LocalSameAreaRule;
 
             //Now evaluate the type of call, we may have an intercode at the beginning, Open CTI doesnt carry it by default, or not, then its another call type.
-            if (strPhoneNumber.StartsWith(interCode) && !string.IsNullOrEmpty(interCode))
+            if (strPhoneNumber.StartsWith(plusPrefix) && !string.IsNullOrEmpty(plusPrefix))
             {
                 numberType = NUMBER_FORMAT_TYPE_INTERNATIONAL;
             }
@@ -100,9 +100,9 @@ namespace S4BOCTILib.Domain.Entities
             if (numberType == NUMBER_FORMAT_TYPE_INTERNATIONAL)
             {
                 // remove leading '+' or intercode
-                if (strPhoneNumber.StartsWith(interCode) && !string.IsNullOrEmpty(interCode))
+                if (strPhoneNumber.StartsWith(plusPrefix) && !string.IsNullOrEmpty(plusPrefix))
                 {
-                    strPhoneNumber = strPhoneNumber.Substring(interCode.Length, strPhoneNumber.Length - interCode.Length);
+                    strPhoneNumber = strPhoneNumber.Substring(plusPrefix.Length, strPhoneNumber.Length - plusPrefix.Length);
                 }
                 else if (strPhoneNumber.StartsWith(intercode) && !string.IsNullOrEmpty(intercode))
                 {

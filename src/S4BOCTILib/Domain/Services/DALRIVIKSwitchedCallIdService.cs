@@ -25,7 +25,7 @@ namespace S4BOCTILib.Domain.Services
         /// outgoing dialed-number match, then incoming caller-number match. The first action that
         /// matches wins, so list order decides ties.
         /// </summary>
-        public OpenCTIObject_Action checkForCallIdSwitch(CallInfo s4fcall, OpenCTIObject_Actions actions, SwitchedCallIds switchedcallids)
+        public OpenCTIObject_Action checkForCallIdSwitch(CallInfo s4bcall, OpenCTIObject_Actions actions, SwitchedCallIds switchedcallids)
         {
             OpenCTIObject_Action myAction = null;
 
@@ -35,39 +35,39 @@ namespace S4BOCTILib.Domain.Services
             {
                 if (action.Call != null)
                 {
-                    if (action.Call.CallId == s4fcall.CallId)
+                    if (action.Call.CallId == s4bcall.CallId)
                     {
                         log.Warn("Found identical CallId in Switched..Check.");
                         myAction = action;
                         break;
                     }
-                    else if (s4fcall.CallDirection == (int)TH_CallDirection.ctdOutgoing &&
+                    else if (s4bcall.CallDirection == (int)TH_CallDirection.ctdOutgoing &&
                              action.Call.CallDirection == (int)TH_CallDirection.ctdOutgoing &&
                              action.Call.CallId == "0")
                     {
                         log.Warn("Found CallId 0 in outgoing Call at Switched..Check.");
-                        action.Call.CallId = s4fcall.CallId;
+                        action.Call.CallId = s4bcall.CallId;
                         myAction = action;
                         break;
                     }
-                    else if (s4fcall.CallDirection == (int)TH_CallDirection.ctdOutgoing &&
+                    else if (s4bcall.CallDirection == (int)TH_CallDirection.ctdOutgoing &&
                              action.Call.CallDirection == (int)TH_CallDirection.ctdOutgoing)
                     {
                         // A number match records a mapping from the softphone id to the managed
                         // id, instead of changing the managed CallId.
-                        if (matchesTelNoForSwitchDetection(s4fcall.CallURI, action.Call.DialedNumber))
+                        if (matchesTelNoForSwitchDetection(s4bcall.CallURI, action.Call.DialedNumber))
                         {
                             // An existing entry for this id pair is refreshed in place, so each
                             // pair is stored only once.
-                            SwitchedCallId alreadySwitchedCall = switchedcallids.getSwitchedCallId(s4fcall.CallId, action.Call.CallId);
+                            SwitchedCallId alreadySwitchedCall = switchedcallids.getSwitchedCallId(s4bcall.CallId, action.Call.CallId);
                             if (alreadySwitchedCall == null)
                             {
-                                alreadySwitchedCall = new SwitchedCallId(s4fcall.CallId, action.Call.CallId, action);
+                                alreadySwitchedCall = new SwitchedCallId(s4bcall.CallId, action.Call.CallId, action);
                                 switchedcallids.Add(alreadySwitchedCall);
                             }
                             else
                             {
-                                alreadySwitchedCall.callIdS4B = s4fcall.CallId;
+                                alreadySwitchedCall.callIdS4B = s4bcall.CallId;
                                 alreadySwitchedCall.callIdSF = action.Call.CallId;
                                 alreadySwitchedCall.action = action;
                             }
@@ -75,19 +75,19 @@ namespace S4BOCTILib.Domain.Services
                             break;
                         }
                     }
-                    else if (s4fcall.CallDirection == (int)TH_CallDirection.ctdIncoming &&
+                    else if (s4bcall.CallDirection == (int)TH_CallDirection.ctdIncoming &&
                              action.Call.CallDirection == (int)TH_CallDirection.ctdIncoming &&
-                             matchesTelNoForSwitchDetection(s4fcall.CallURI, action.Call.CallerNumber))
+                             matchesTelNoForSwitchDetection(s4bcall.CallURI, action.Call.CallerNumber))
                     {
-                        SwitchedCallId alreadySwitchedCall = switchedcallids.getSwitchedCallId(s4fcall.CallId, action.Call.CallId);
+                        SwitchedCallId alreadySwitchedCall = switchedcallids.getSwitchedCallId(s4bcall.CallId, action.Call.CallId);
                         if (alreadySwitchedCall == null)
                         {
-                            alreadySwitchedCall = new SwitchedCallId(s4fcall.CallId, action.Call.CallId, action);
+                            alreadySwitchedCall = new SwitchedCallId(s4bcall.CallId, action.Call.CallId, action);
                             switchedcallids.Add(alreadySwitchedCall);
                         }
                         else
                         {
-                            alreadySwitchedCall.callIdS4B = s4fcall.CallId;
+                            alreadySwitchedCall.callIdS4B = s4bcall.CallId;
                             alreadySwitchedCall.callIdSF = action.Call.CallId;
                             alreadySwitchedCall.action = action;
                         }

@@ -634,13 +634,13 @@ namespace S4BOCTILib.Domain.Services
                     if (existingAction == null)
                     {
                         // Create Number and Call objects
-                        OpenCTIObject_Number aotNumber = new OpenCTIObject_Number();
-                        aotNumber.Number = number;
-                        OpenCTIObject_Call aotCall = new OpenCTIObject_Call();
-                        aotCall.CallId = newCallId.ToString();
-                        aotCall.DialedNumber = aotNumber;
-                        aotCall.CallDirection = (int)OpenCTIEnum.CallDirection.Outbound;
-                        aotCall.DialedSFNumber = number;
+                        OpenCTIObject_Number newNumber = new OpenCTIObject_Number();
+                        newNumber.Number = number;
+                        OpenCTIObject_Call newCall = new OpenCTIObject_Call();
+                        newCall.CallId = newCallId.ToString();
+                        newCall.DialedNumber = newNumber;
+                        newCall.CallDirection = (int)OpenCTIEnum.CallDirection.Outbound;
+                        newCall.DialedSFNumber = number;
 
                         // ggf. gegebene externe ID an Call übergeben
                         if (!String.IsNullOrEmpty(objectID))
@@ -649,23 +649,23 @@ namespace S4BOCTILib.Domain.Services
                             // check object's type and add to who or what
                             if (objectID.ToLower().StartsWith("003") || objectID.ToLower().StartsWith("00q"))
                             {
-                                aotCall.WhoId = objectID;
-                                aotCall.WhoName = objectName;
-                                aotCall.WhoType = objectType;
+                                newCall.WhoId = objectID;
+                                newCall.WhoName = objectName;
+                                newCall.WhoType = objectType;
                             }
                             else
                             {
-                                aotCall.WhatId = objectID;
-                                aotCall.WhatName = objectName;
-                                aotCall.WhatType = objectType;
+                                newCall.WhatId = objectID;
+                                newCall.WhatName = objectName;
+                                newCall.WhatType = objectType;
                             }
                         }
 
                         // Create Action that transforms to Action_CallManaged 
                         existingAction = new OpenCTIObject_Action();
                         existingAction.Perform = (int)OpenCTIEnum.CallState.INITIATE_SUCCESS;
-                        existingAction.Call = aotCall;
-                        aotCall.Params.Add("MirageCallId", OpenCTIObject_Call.GenerateMirageCallId(aotCall, S4BOCTI.WebServiceUser));
+                        existingAction.Call = newCall;
+                        newCall.Params.Add("MirageCallId", OpenCTIObject_Call.GenerateMirageCallId(newCall, S4BOCTI.WebServiceUser));
 
                         // add the action to the list of actions
                         S4BOCTI.OpenCTIObject.Actions.Add(existingAction);
@@ -704,10 +704,10 @@ namespace S4BOCTILib.Domain.Services
             {
                 // Check, if call was previously hold
                 bool comesFromHold = false;
-                OpenCTILibrary.Domain.Entities.OpenCTIObject_Action oldACTION = S4BOCTI.getActionByCallID(callID);
-                if (oldACTION != null)
+                OpenCTILibrary.Domain.Entities.OpenCTIObject_Action oldAction = S4BOCTI.getActionByCallID(callID);
+                if (oldAction != null)
                 {
-                    comesFromHold = oldACTION.Perform == (int)OpenCTIEnum.CallState.CALLHOLD_SUCCESS;
+                    comesFromHold = oldAction.Perform == (int)OpenCTIEnum.CallState.CALLHOLD_SUCCESS;
                 }
 
                 if (!comesFromHold)
@@ -738,16 +738,16 @@ namespace S4BOCTILib.Domain.Services
                         if (existingAction == null)
                         {
                             // Create Call object
-                            OpenCTIObject_Call aotCall = new OpenCTIObject_Call();
-                            aotCall.CallId = callID;
-                            aotCall.DialedNumber = new OpenCTIObject_Number();
-                            aotCall.CallDirection = (int)OpenCTIEnum.CallDirection.Inbound;
+                            OpenCTIObject_Call newCall = new OpenCTIObject_Call();
+                            newCall.CallId = callID;
+                            newCall.DialedNumber = new OpenCTIObject_Number();
+                            newCall.CallDirection = (int)OpenCTIEnum.CallDirection.Inbound;
 
                             // Create Action that transforms to Action_CallManaged
                             existingAction = new OpenCTIObject_Action();
                             existingAction.Perform = (int)OpenCTIEnum.CallState.ANSWERCALL_SUCCESS;
-                            existingAction.Call = aotCall;
-                            aotCall.Params.Add("MirageCallId", OpenCTIObject_Call.GenerateMirageCallId(aotCall, S4BOCTI.WebServiceUser));
+                            existingAction.Call = newCall;
+                            newCall.Params.Add("MirageCallId", OpenCTIObject_Call.GenerateMirageCallId(newCall, S4BOCTI.WebServiceUser));
 
                             // add the action to the list of actions
                             S4BOCTI.OpenCTIObject.Actions.Add(existingAction);
@@ -1063,11 +1063,11 @@ namespace S4BOCTILib.Domain.Services
                         if (proceedWithCall)
                         {
                             // Check if the dialed number already is a managed call
-                            foreach (OpenCTILibrary.Domain.Entities.OpenCTIObject_Action existingACTION in S4BOCTI.OpenCTIObject.Actions)
+                            foreach (OpenCTILibrary.Domain.Entities.OpenCTIObject_Action existingAction in S4BOCTI.OpenCTIObject.Actions)
                             {
-                                if (existingACTION.Call.DialedNumber.Number == command.Number)
+                                if (existingAction.Call.DialedNumber.Number == command.Number)
                                 {
-                                    if (existingACTION.Perform != (int)OpenCTIEnum.CallState.HANGUPCALL_SUCCESS)
+                                    if (existingAction.Perform != (int)OpenCTIEnum.CallState.HANGUPCALL_SUCCESS)
                                     {
                                         log.Debug("There is already a managed Dial-Object for the number to dial. Dial command to " + command.Number + " will be ignored.");
                                         proceedWithCall = false;
@@ -1458,12 +1458,12 @@ namespace S4BOCTILib.Domain.Services
 
             try
             {
-                using Microsoft.Win32.RegistryKey cdckey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Control Panel\International", false);
-                if (cdckey != null)
+                using Microsoft.Win32.RegistryKey internationalKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Control Panel\International", false);
+                if (internationalKey != null)
                 {
-                    if (cdckey.GetValue("iCountry") != null)
+                    if (internationalKey.GetValue("iCountry") != null)
                     {
-                        string regLocalCountryCode = (string)cdckey.GetValue("iCountry");
+                        string regLocalCountryCode = (string)internationalKey.GetValue("iCountry");
                         if (!String.IsNullOrEmpty(regLocalCountryCode))
                         {
                             log.Debug("Read " + regLocalCountryCode + " from local telephone settings");
@@ -1516,7 +1516,7 @@ namespace S4BOCTILib.Domain.Services
                 }
 
                 string oldvalue = "";
-                bool foundinLocalMachine = false;
+                bool missingInLocalMachine = false;
                 using Microsoft.Win32.RegistryKey newkey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(basePath, true);
                 if (newkey != null)
                 {
@@ -1539,12 +1539,12 @@ namespace S4BOCTILib.Domain.Services
                             }
                             else
                             {
-                                foundinLocalMachine = true;
+                                missingInLocalMachine = true;
                             }
                         }
                         else
                         {
-                            foundinLocalMachine = true;
+                            missingInLocalMachine = true;
                         }
                     }
 
@@ -1554,7 +1554,7 @@ namespace S4BOCTILib.Domain.Services
                     }
 
                     // set the new value
-                    if (oldvalue != newValue || foundinLocalMachine)
+                    if (oldvalue != newValue || missingInLocalMachine)
                     {
                         if (inOCTIarea)
                         {
